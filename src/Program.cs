@@ -4,6 +4,7 @@ using Microsoft.Win32;
 using System.Data;
 using FifaLibrary;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace DbMasterCMD13
 {
@@ -93,9 +94,10 @@ namespace DbMasterCMD13
 				for (int col = 0; col < t.Columns.Count; col++)
 				{
 					// Values are escaped so that a field holding a tab or line break cannot split
-					// a field or row; ReadCsv reverses this. A literal backslash is not escaped,
-					// so text such as "\n" typed in the game data comes back as a real line break.
+					// a field or row; ReadCsv reverses this. A literal backslash is escaped too,
+					// so text such as "\n" typed in the game data comes back as typed.
 					string field = t.Rows[row].ItemArray[col].ToString();
+					field = field.Replace("\\", "\\\\");
 					field = field.Replace("\n", "\\n");
 					field = field.Replace("\r", "\\r");
 					field = field.Replace("\t", "\\t");
@@ -146,17 +148,31 @@ namespace DbMasterCMD13
 
 			// The table is emptied only after the header has matched, so a rejected file leaves
 			// the loaded rows untouched.
+			DataTable loaded = t.Copy();
 			t.Clear();
 			t.BeginLoadData();
-			while (r.Peek() != -1)
+			try
 			{
-				line = r.ReadLine();
-				string[] parts = ReadCsv(line, nTokens);
-				DataRow row = t.NewRow();
-				// Every value is assigned as a string; the DataTable converts it to the column
-				// type, so a non-numeric value in a numeric column throws here.
-				row.ItemArray = parts;
-				t.Rows.Add(row);
+				while (r.Peek() != -1)
+				{
+					line = r.ReadLine();
+					string[] parts = ReadCsv(line, nTokens);
+					DataRow row = t.NewRow();
+					// Every value is assigned as a string; the DataTable converts it to the column
+					// type, so a non-numeric value in a numeric column throws here.
+					row.ItemArray = parts;
+					t.Rows.Add(row);
+				}
+			}
+			catch (ArgumentException)
+			{
+				// A row with too few fields or a value of the wrong type refuses the whole file,
+				// and the table gets its loaded rows back.
+				t.Clear();
+				t.EndLoadData();
+				t.Merge(loaded);
+				r.Close();
+				return false;
 			}
 
 			t.EndLoadData();
@@ -258,15 +274,11 @@ namespace DbMasterCMD13
 				int subLen = idx - pos;
 				string sub = line.Substring(pos, subLen);
 				pos = idx + 1;
-				sub = sub.Replace("\\n", "\n");
-				sub = sub.Replace("\\r", "\r");
-				sub = sub.Replace("\\t", "\t");
+				sub = Regex.Replace(sub, @"\\[\\nrt]", m => m.Value == "\\n" ? "\n" : m.Value == "\\r" ? "\r" : m.Value == "\\t" ? "\t" : "\\");
 				fields[i] = sub;
 			}
 			string s = line.Substring(pos);
-			s = s.Replace("\\n", "\n");
-			s = s.Replace("\\r", "\r");
-			s = s.Replace("\\t", "\t");
+			s = Regex.Replace(s, @"\\[\\nrt]", m => m.Value == "\\n" ? "\n" : m.Value == "\\r" ? "\r" : m.Value == "\\t" ? "\t" : "\\");
 			fields[nTokens - 1] = s;
 
 			return fields;

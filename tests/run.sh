@@ -28,13 +28,14 @@ check "export writes players.txt" [ "$(text "$T/out/players.txt")" = $'playerid\
 
 # 2. Import, and export again
 cp "$DB" "$T/first.db"
-put "$T/out/players.txt" $'playerid\tcommonname\r\n16\tIker\\nCasillas\r\n99\tNewcomer\r\n'
+put "$T/out/players.txt" $'playerid\tcommonname\r\n16\tIker\\nCasillas\r\n42\tback\\\\nslash\r\n99\tNewcomer\r\n'
 out=$(mono "$EXE" -i "$T/out" "$DB" "$META")
 check "import prints each table and the save" [ "$out" = $'Imported teams\nImported players\nSaving database' ]
 check "import keeps the old database as .bak" cmp -s "$DB.bak" "$T/first.db"
 check "import saves a real line break" grep -Pzq '>Iker\nCasillas<' "$DB"
+check "import keeps a literal backslash" grep -Fq '>back\nslash<' "$DB"
 mono "$EXE" -e "$T/again" "$DB" "$META" > /dev/null
-check "export after import gives the new rows, the line break as \\n" [ "$(text "$T/again/players.txt")" = $'playerid\tcommonname\n16\tIker\\nCasillas\n99\tNewcomer' ]
+check "export after import gives the new rows, the line break as \\n" [ "$(text "$T/again/players.txt")" = $'playerid\tcommonname\n16\tIker\\nCasillas\n42\tback\\\\nslash\n99\tNewcomer' ]
 
 # 3. A header that does not match its table
 cp "$DB" "$T/second.db"
@@ -44,6 +45,12 @@ check "a wrong header is refused and the database still saved" [ "$out" = "Canno
 check "the save after a refused file overwrites the .bak" cmp -s "$DB.bak" "$T/second.db"
 mono "$EXE" -e "$T/third" "$DB" "$META" > /dev/null
 check "a refused file leaves its table's rows" cmp -s "$T/third/teams.txt" "$T/again/teams.txt"
+put "$T/out/teams.txt" $'teamid\tteamname\r\n2\tChelsea\r\nthree\tEverton\r\n'
+put "$T/out/players.txt" $'playerid\tcommonname\r\n7\r\n'
+out=$(mono "$EXE" -i "$T/out" "$DB" "$META" 2>&1)
+check "a bad value or a short row is refused" [ "$out" = "Cannot import $T/out\\teams.txt"$'\n'"Cannot import $T/out\\players.txt"$'\nSaving database' ]
+mono "$EXE" -e "$T/fourth" "$DB" "$META" > /dev/null
+check "a refused row leaves its table's rows" diff -r "$T/fourth" "$T/third"
 
 # 4. The install folder from the registry
 KEY="$T/registry/LocalMachine/software/ea sports/fifa 13"
