@@ -274,11 +274,11 @@ namespace DbMasterCMD13
 				int subLen = idx - pos;
 				string sub = line.Substring(pos, subLen);
 				pos = idx + 1;
-				sub = Regex.Replace(sub, @"\\[\\nrt]", m => m.Value == "\\n" ? "\n" : m.Value == "\\r" ? "\r" : m.Value == "\\t" ? "\t" : "\\");
+				sub = Regex.Replace(sub, @"\\[\\nrt]", m => Regex.Unescape(m.Value));
 				fields[i] = sub;
 			}
 			string s = line.Substring(pos);
-			s = Regex.Replace(s, @"\\[\\nrt]", m => m.Value == "\\n" ? "\n" : m.Value == "\\r" ? "\r" : m.Value == "\\t" ? "\t" : "\\");
+			s = Regex.Replace(s, @"\\[\\nrt]", m => Regex.Unescape(m.Value));
 			fields[nTokens - 1] = s;
 
 			return fields;
