@@ -20,9 +20,6 @@ namespace DbMasterCMD13
 		{
 			m_Encoder = new UnicodeEncoding();
 			m_FifaDbFile = null;
-
-			m_Encoder = new UnicodeEncoding();
-			m_FifaDbFile = null;
 		}
 
 		/// <summary>
