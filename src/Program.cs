@@ -26,15 +26,14 @@ namespace DbMasterCMD13
 		/// Reads a string value from HKEY_LOCAL_MACHINE; returns null when the key or value is
 		/// missing. One trailing backslash is removed so callers can append "\\...".
 		/// </summary>
-		private static string GetString(string year, string key)
+		private static string GetString(string keyName, string valueName)
 		{
 			string path = null;
 
-			RegistryKey localMachineKey = Registry.LocalMachine;
-			RegistryKey sKey = localMachineKey.OpenSubKey(year);
+			RegistryKey sKey = Registry.LocalMachine.OpenSubKey(keyName);
 			if (sKey != null)
 			{
-				path = (string)sKey.GetValue(key);
+				path = (string)sKey.GetValue(valueName);
 				if (path != null && path.EndsWith("\\"))
 				{
 					path = path.Substring(0, path.Length - 1);
